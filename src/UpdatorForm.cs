@@ -98,11 +98,11 @@ class UpdatorForm : Form {
 
         string targetDir = Path.GetDirectoryName(softFile);
         // The name comes from the file's version resource, so renaming the file does not change
-        // it. Names like "deczip64w.exe" match the pattern. For files that do not match, isDecArc
-        // is true and the updater is given "/D=" plus the target directory.
-        bool isDecArc = !Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename, "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
-        // A file whose name matches must already sit in the target's directory. Otherwise it is
-        // deleted and refused.
+        // it. Names like "deczip64w.exe" match the pattern. For files that match, isDecArc is
+        // true and the updater is given "/D=" plus the target directory.
+        bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename, "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
+        // A file whose name does not match must already sit in the target's directory. Otherwise
+        // it is deleted and refused.
         if (!isDecArc && targetDir != Path.GetDirectoryName(tempfile)) {
             FileDelete(tempfile);
             ErrorDialog("このアップデートファイルは利用できません。\n詳しくは、ソフト名とバージョンを添えて作者へお問い合わせください。\nご不便をおかけして申し訳ありません。", () => {
