@@ -31,6 +31,8 @@ class UpdatorForm : Form {
     void TimerStart() {
         timer.Interval = 100;
         timer.Elapsed += UpdateRun;
+        // UpdateRun touches the form, so the timer raises it on the form's UI thread.
+        timer.SynchronizingObject = this;
         // Not auto-resetting, so UpdateRun runs exactly once, about 100 ms after construction.
         timer.AutoReset = false;
         timer.Enabled = true;
@@ -98,9 +100,10 @@ class UpdatorForm : Form {
 
         string targetDir = Path.GetDirectoryName(softFile);
         // The name comes from the file's version resource, so renaming the file does not change
-        // it. Names like "deczip64w.exe" match the pattern. For files that match, isDecArc is
-        // true and the updater is given "/D=" plus the target directory.
-        bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename, "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
+        // it; a file without one has no name and does not match. Names like "deczip64w.exe" match
+        // the pattern. For files that match, isDecArc is true and the updater is given "/D=" plus
+        // the target directory.
+        bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename ?? "", "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
         // A file whose name does not match must already sit in the target's directory. Otherwise
         // it is deleted and refused.
         if (!isDecArc && targetDir != Path.GetDirectoryName(tempfile)) {

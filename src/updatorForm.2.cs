@@ -23,6 +23,7 @@ class updatorForm : Form {
   void timer_start() {
     timer.Interval = 100;
     timer.Elapsed += new ElapsedEventHandler(update_run);
+    timer.SynchronizingObject = this;
     timer.AutoReset = false;
     timer.Enabled = true;
   }
