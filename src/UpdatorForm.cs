@@ -100,9 +100,9 @@ class UpdatorForm : Form {
 
         string targetDir = Path.GetDirectoryName(softFile);
         // The name comes from the file's version resource, so renaming the file does not change
-        // it; a file without one has no name and does not match. Names like "deczip64w.exe" match
-        // the pattern. For files that match, isDecArc is true and the updater is given "/D=" plus
-        // the target directory.
+        // it. Names like "deczip64w.exe" match the pattern. For files that match, isDecArc is
+        // true and the updater is given "/D=" plus the target directory. A file without a version
+        // resource has no name and does not match.
         bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename ?? "", "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
         // A file whose name does not match must already sit in the target's directory. Otherwise
         // it is deleted and refused.
