@@ -134,7 +134,7 @@ class UpdatorForm : Form {
             // Waiting for the updater to exit lets it finish before its file is deleted on the
             // next line.
             updateProc.WaitForExit();
-        } catch (Exception ex) {
+        } catch (Exception) {
             FileDelete(tempfile);
             ErrorDialog("アップデートの適用に失敗しました。", () => {
                 ProgStart(softFile, "update.failed");
