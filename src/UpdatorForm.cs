@@ -45,7 +45,7 @@ class UpdatorForm : Form {
             return;
         }
         string mode = args[0];
-        string tempfile = args[1];
+        string updaterFile = args[1];
         string softFile = args[2];
         string hash = "";
         if (args.Length >= 4) {
@@ -58,13 +58,13 @@ class UpdatorForm : Form {
         }
 
         // 各ファイル名チェック
-        if (string.IsNullOrWhiteSpace(softFile) || string.IsNullOrWhiteSpace(tempfile)) {
+        if (string.IsNullOrWhiteSpace(softFile) || string.IsNullOrWhiteSpace(updaterFile)) {
             ChangeScreen();
             return;
         }
         // Both paths must have a drive-letter root such as "C:\". IsAbsolutePath rejects relative
         // and UNC paths.
-        if (!IsAbsolutePath(softFile) || !IsAbsolutePath(tempfile)) {
+        if (!IsAbsolutePath(softFile) || !IsAbsolutePath(updaterFile)) {
             ChangeScreen();
             return;
         }
@@ -74,7 +74,7 @@ class UpdatorForm : Form {
         }
         // From here on, most failures restart the target with "update.failed" so it can report the
         // problem itself.
-        if (!File.Exists(tempfile)) {
+        if (!File.Exists(updaterFile)) {
             ErrorDialog("アップデータのファイルが見つかりません。", () => {
                 ProgStart(softFile, "update.failed");
             });
@@ -83,7 +83,7 @@ class UpdatorForm : Form {
 
         // ハッシュチェック
         if (!string.IsNullOrWhiteSpace(hash)) {
-            using (var fs = new FileStream(tempfile, FileMode.Open, FileAccess.Read)) {
+            using (var fs = new FileStream(updaterFile, FileMode.Open, FileAccess.Read)) {
                 var sha256 = SHA256.Create();
                 var hashBytes = sha256.ComputeHash(fs);
                 var hashString = BitConverter.ToString(hashBytes).Replace("-", "");
@@ -103,11 +103,11 @@ class UpdatorForm : Form {
         // it. Names like "deczip64w.exe" match the pattern. For files that match, isDecArc is
         // true and the updater is given "/D=" plus the target directory. A file without a version
         // resource has no name and does not match.
-        bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(tempfile).OriginalFilename ?? "", "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
+        bool isDecArc = Regex.IsMatch(FileVersionInfo.GetVersionInfo(updaterFile).OriginalFilename ?? "", "^dec(cab|lha|zip)(64)?w?\\.exe$", RegexOptions.IgnoreCase);
         // A file whose name does not match must already sit in the target's directory. Otherwise
         // it is deleted and refused.
-        if (!isDecArc && targetDir != Path.GetDirectoryName(tempfile)) {
-            FileDelete(tempfile);
+        if (!isDecArc && targetDir != Path.GetDirectoryName(updaterFile)) {
+            FileDelete(updaterFile);
             ErrorDialog("このアップデートファイルは利用できません。\n詳しくは、ソフト名とバージョンを添えて作者へお問い合わせください。\nご不便をおかけして申し訳ありません。", () => {
                 ProgStart(softFile, "update.failed");
             });
@@ -128,20 +128,20 @@ class UpdatorForm : Form {
         this.Text = "アップデートを適用中";
         try {
             Process updateProc = new Process();
-            updateProc.StartInfo.FileName = tempfile;
+            updateProc.StartInfo.FileName = updaterFile;
             updateProc.StartInfo.Arguments = updateParam;
             updateProc.Start();
             // Waiting for the updater to exit lets it finish before its file is deleted on the
             // next line.
             updateProc.WaitForExit();
         } catch (Exception) {
-            FileDelete(tempfile);
+            FileDelete(updaterFile);
             ErrorDialog("アップデートの適用に失敗しました。", () => {
                 ProgStart(softFile, "update.failed");
             });
             return;
         }
-        FileDelete(tempfile);
+        FileDelete(updaterFile);
 
         // 更新履歴を開く
         DialogResult dr = MessageBox.Show(this, "アップデートが完了しました。\n更新履歴を開きますか？", "確認", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
